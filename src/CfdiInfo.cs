@@ -85,13 +85,13 @@ namespace DescargaMasivaCFDI
             return Fecha.Substring(0, 7);
         }
 
-        private static string Attr(XmlNode n, string name)
+        internal static string Attr(XmlNode n, string name)
         {
             // A missing node or attribute yields an empty string, never null.
             return (n == null ? null : n.Attributes?[name]?.Value) ?? string.Empty;
         }
 
-        private static string MapTipo(string t)
+        internal static string MapTipo(string t)
         {
             // The match is case-insensitive; unknown codes pass through unchanged, and null
             // becomes an empty string.

@@ -303,7 +303,7 @@ namespace DescargaMasivaCFDI
             };
         }
 
-        private Button CrearBoton(string texto, int x, int ancho, Color fondo, Color hover)
+        internal static Button CrearBoton(string texto, int x, int ancho, Color fondo, Color hover)
         {
             return new Button
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -27,7 +28,7 @@ namespace DescargaMasivaCFDI
     /// </summary>
     public class LicenciaCliente
     {
-        private const string ApiUrl = "https://activation.example/api.php";
+        private static readonly string ApiUrl = ConfigurationManager.AppSettings["ApiUrl"] ?? "https://activation.example/api.php";
         private const string AppToken = "YOUR_APP_TOKEN";
         private const string Producto = "DescargaMasivaCFDI";
 

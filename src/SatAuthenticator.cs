@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -15,7 +16,7 @@ namespace DescargaMasivaCFDI
 {
     public class SatAuthenticator
     {
-        private const string UrlAutenticacion =
+        private static readonly string UrlAutenticacion = ConfigurationManager.AppSettings["UrlAutenticacion"] ??
             "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/Autenticacion/Autenticacion.svc";
 
         private const string SoapAction =

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
@@ -29,9 +30,9 @@ namespace DescargaMasivaCFDI
         private const string NsSat = "http://DescargaMasivaTerceros.sat.gob.mx";
 
         // URLs del servicio
-        private const string UrlSolicita = "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/SolicitaDescargaService.svc";
-        private const string UrlVerifica = "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/VerificaSolicitudDescargaService.svc";
-        private const string UrlDescarga = "https://cfdidescargamasiva.clouda.sat.gob.mx/DescargaMasivaService.svc";
+        private static readonly string UrlSolicita = ConfigurationManager.AppSettings["UrlSolicita"] ?? "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/SolicitaDescargaService.svc";
+        private static readonly string UrlVerifica = ConfigurationManager.AppSettings["UrlVerifica"] ?? "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/VerificaSolicitudDescargaService.svc";
+        private static readonly string UrlDescarga = ConfigurationManager.AppSettings["UrlDescarga"] ?? "https://cfdidescargamasiva.clouda.sat.gob.mx/DescargaMasivaService.svc";
 
         // SOAP Action
         private const string ActionSolicitaEmitidos = NsSat + "/ISolicitaDescargaService/SolicitaDescargaEmitidos";
