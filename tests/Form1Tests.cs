@@ -35,11 +35,12 @@ namespace DescargaMasivaCFDI.Tests
                 Label usuario = Ui.Control<Label>(f, "lblProgresoUsuario");
                 Assert.False(consola.Visible);
                 Assert.True(usuario.Visible);
-                KeyEventArgs k = new KeyEventArgs(Keys.Control | Keys.Shift | Keys.L);
-                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { k });
+                object[] k = { new KeyEventArgs(Keys.Control | Keys.Shift | Keys.L) };
+                MethodInfo onKeyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                onKeyDown.Invoke(f, k);
                 Assert.True(consola.Visible);
                 Assert.False(usuario.Visible);
-                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { k });
+                onKeyDown.Invoke(f, k);
                 Assert.False(consola.Visible);
                 Assert.True(usuario.Visible);
             });

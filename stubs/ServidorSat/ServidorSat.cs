@@ -325,12 +325,11 @@ namespace ServidorSat
             if (cod == null && (!_paquetes.TryGetValue(nodo.GetAttribute("IdPaquete"), out paquete) ||
                                 paquete.Item1 != nodo.GetAttribute("RfcSolicitante")))
                 cod = "5007";
-            if (cod != null) paquete = null;
-            else cod = "5000";
+            cod = cod ?? "5000";
             XElement respuesta = new XElement(NsSat + "respuesta",
                 new XAttribute("CodEstatus", cod), new XAttribute("Mensaje", Mensajes[cod]));
             return Sobre(respuesta, new XElement(NsSat + "RespuestaDescargaMasivaTercerosSalida",
-                new XElement(NsSat + "Paquete", paquete == null ? "" : Convert.ToBase64String(paquete.Item2))));
+                new XElement(NsSat + "Paquete", cod == "5000" ? Convert.ToBase64String(paquete.Item2) : "")));
         }
 
         // ============================================================
