@@ -72,7 +72,7 @@ namespace DescargaMasivaCFDI
         private void ConstruirUI()
         {
             // ---------- Encabezado ----------
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 60, BackColor = cSlate };
+            Panel header = new Panel { Dock = DockStyle.Top, Width = this.ClientSize.Width, Height = 60, BackColor = cSlate };
             Label lblTitle = new Label
             {
                 Text = "Administrador de XML",

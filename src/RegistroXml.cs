@@ -41,7 +41,7 @@ namespace DescargaMasivaCFDI
         public static RegistroXml Parsear(string ruta, string direccion)
         {
             XmlDocument doc = new XmlDocument();
-            try { doc.Load(ruta); }
+            try { using (FileStream fs = File.OpenRead(ruta)) doc.Load(fs); }
             catch { return null; }
 
             XmlNode comp = doc.SelectSingleNode("//*[local-name()='Comprobante']");

@@ -96,8 +96,10 @@ namespace DescargaMasivaCFDI.Tests
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(Ui.Stubs, "bin") + Path.PathSeparator + path);
                 try
                 {
+                    Button abrirBase = Boton(f, "Abrir carpeta base");
+                    Assert.True(f.ClientRectangle.Contains(f.RectangleToClient(abrirBase.RectangleToScreen(abrirBase.ClientRectangle))));
                     Boton(f, "Abrir en Edge").PerformClick();
-                    Boton(f, "Abrir carpeta base").PerformClick();
+                    abrirBase.PerformClick();
                     Ui.Esperar(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
                     Assert.Equal(new[] { "explorer.exe " + carpeta,
                                          "msedge.exe " + Path.Combine(carpeta, Ui.Rfc, "RECIBIDAS", "2026-10", "recibido-2026-10-20.xml") },
@@ -132,6 +134,19 @@ namespace DescargaMasivaCFDI.Tests
             Assert.Equal(38.4m, ieps.Ieps);
 
             string dir = Ui.TempDir();
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                // Carpeta por defecto de Form1, que fuera de Windows es relativa a la carpeta de trabajo.
+                Directory.CreateDirectory(@"C:\MasterCFDI");
+                File.Copy(Path.Combine(Cfdi, "recibido-2026-10-20.xml"), Path.Combine(@"C:\MasterCFDI", "r.xml"));
+                Assert.Equal(9533.33m, RegistroXml.Parsear(Path.Combine(@"C:\MasterCFDI", "r.xml"), "RECIBIDAS").Total);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
             File.WriteAllText(Path.Combine(dir, "otro.xml"), "<Factura Total=\"1\"/>");
             File.WriteAllText(Path.Combine(dir, "roto.xml"), "<cfdi:Comprobante");
             Assert.Null(RegistroXml.Parsear(Path.Combine(dir, "otro.xml"), "RECIBIDAS"));
