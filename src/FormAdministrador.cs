@@ -23,6 +23,7 @@ namespace DescargaMasivaCFDI
         // ---------------- Estado ----------------
         private string _base;                       // Carpeta base (ej. C:\MasterCFDI)
         private List<RegistroXml> _todos = new List<RegistroXml>();
+        private int _carga;                         // Número de la última carga pedida
 
         // ---------------- Paleta ----------------
         private readonly Color cSlate    = Color.FromArgb(30, 41, 59);
@@ -148,8 +149,8 @@ namespace DescargaMasivaCFDI
             Button btnCargar = CrearBoton("🔍  Cargar XML", 0, 224, cGreen, cGreenHv);
             btnCargar.Location = new Point(12, 548);
             btnCargar.Height = 38;
-            // An async lambda is used so that load exceptions surface on the UI thread. Nothing
-            // stops a second click while a load is already running.
+            // An async lambda is used so that load exceptions surface on the UI thread. A second
+            // click while a load is running starts a new load; only the newest one is shown.
             btnCargar.Click += async (s, e) => await CargarXmlsAsync();
 
             Button btnRefrescarRfc = CrearBoton("Actualizar lista de RFC", 0, 224, cGris, cGrisHv);
@@ -491,6 +492,7 @@ namespace DescargaMasivaCFDI
             // This label is passed to every parsed record and shown in the status bar, always in
             // plural form, whichever folder spelling the file actually came from.
             string direccion = emitidas ? "EMITIDAS" : "RECIBIDAS";
+            int carga = ++_carga;
             Estado("Leyendo XML...");
             this.Cursor = Cursors.WaitCursor;
 
@@ -526,6 +528,8 @@ namespace DescargaMasivaCFDI
                 return lista.OrderByDescending(x => x.Fecha).ToList();
             });
 
+            // Una carga pedida después de esta ya la reemplaza: su resultado es el que se muestra.
+            if (carga != _carga) return;
             // The previous result set is replaced entirely. Loading another RFC or month discards
             // earlier rows rather than merging with them.
             _todos = cargados;
