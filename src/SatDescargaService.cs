@@ -246,10 +246,8 @@ namespace DescargaMasivaCFDI
             signed.AddReference(reference);
 
             signed.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
-            // Stripping "#WithComments" from the with-comments URL leaves the plain inclusive C14N
-            // identifier, so comments are excluded from canonicalization.
-            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NWithCommentsTransformUrl.Replace(
-                "#WithComments", ""); // "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"
+            // Inclusive C14N without comments.
+            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
 
             var keyInfo = new KeyInfo();
             var x509Data = new KeyInfoX509Data();
@@ -327,7 +325,7 @@ namespace DescargaMasivaCFDI
                 // HexNumber parsing otherwise reads it as two's complement. For example, "80"
                 // alone parses to -128, while "080" parses to 128.
                 var v = System.Numerics.BigInteger.Parse(
-                    "0" + cert.SerialNumber, System.Globalization.NumberStyles.HexNumber);
+                    "0" + cert.SerialNumber, NumberStyles.HexNumber);
                 return v.ToString();
             }
             catch
