@@ -74,7 +74,7 @@ namespace DescargaMasivaCFDI
                 throw new InvalidOperationException("La llave privada no es de tipo RSA.");
             }
 
-            RSAParameters parametros = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(claveRsa);
+            RSAParameters parametros = DotNetUtilities.ToRSAParameters(claveRsa);
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(parametros);
             return rsa;
@@ -146,10 +146,10 @@ namespace DescargaMasivaCFDI
 
             KeyInfo keyInfo = new KeyInfo();
             XmlElement secTokenRef = doc.CreateElement("o", "SecurityTokenReference", NsWsse);
-            XmlElement reference2 = doc.CreateElement("o", "Reference", NsWsse);
-            reference2.SetAttribute("ValueType", ValueTypeX509);
-            reference2.SetAttribute("URI", "#" + idBst);
-            secTokenRef.AppendChild(reference2);
+            XmlElement bstReference = doc.CreateElement("o", "Reference", NsWsse);
+            bstReference.SetAttribute("ValueType", ValueTypeX509);
+            bstReference.SetAttribute("URI", "#" + idBst);
+            secTokenRef.AppendChild(bstReference);
             keyInfo.AddClause(new KeyInfoNode(secTokenRef));
             signedXml.KeyInfo = keyInfo;
 
