@@ -88,7 +88,7 @@ namespace DescargaMasivaCFDI
         internal static string Attr(XmlNode n, string name)
         {
             // A missing node or attribute yields an empty string, never null.
-            return (n == null ? null : n.Attributes?[name]?.Value) ?? string.Empty;
+            return n?.Attributes?[name]?.Value ?? string.Empty;
         }
 
         internal static string MapTipo(string t)

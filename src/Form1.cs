@@ -169,8 +169,8 @@ namespace DescargaMasivaCFDI
             Log(mensaje, Color.White);
         }
 
-        private System.Windows.Forms.Label NuevaCaption(string texto, int x, int y, Color color)
-            => new System.Windows.Forms.Label
+        private Label NuevaCaption(string texto, int x, int y, Color color)
+            => new Label
             {
                 AutoSize = true,
                 Text = texto,
@@ -477,7 +477,7 @@ namespace DescargaMasivaCFDI
                 {
                     // Directions run one after another, sharing one service and one result list.
                     // With "Ambos", received invoices are processed first and issued ones second,
-                    // as built at line 411.
+                    // as the direcciones list is built above.
                     foreach (bool emitidos in direcciones)
                         await ProcesarDireccionAsync(servicio, autenticador, rfc, emitidos,
                             tipoSolicitud, estadoComprobante, resultados);
@@ -654,7 +654,7 @@ namespace DescargaMasivaCFDI
             if (txtPassword.Text.Length == 0)
             { Advertir("Capture la contraseña de su llave privada."); txtPassword.Focus(); return false; }
             // Valid RFCs are 12 or 13 characters long (3 or 4 letters, 6 digits, 3 characters, as
-            // in the pattern at line 635). Anything shorter means no RFC was detected from the
+            // in the pattern in ExtraerRfc). Anything shorter means no RFC was detected from the
             // certificate.
             if (txtRfc.Text.Trim().Length < 12)
             { Advertir("No se ha detectado el RFC. Cargue su archivo .CER de la e.firma para obtenerlo automáticamente."); return false; }
